@@ -1,0 +1,27 @@
+using GALREVAN.BaseService.Entities;
+using GALREVAN.SearchService.Business;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace GALREVAN.IndexedBaseContact.Business
+{
+    /// <summary>
+    /// Indexing operations for contacts. Every call is scoped by an application id, so each
+    /// application's contacts are indexed and removed separately.
+    /// </summary>
+    public interface IResPartnerMngIndexer : ISearchIndexer
+    {
+        Task IndexResPartner(System.Guid applicationId, ResPartnerEntity resPartner);
+        Task IndexResPartners(System.Guid applicationId);
+        /// <summary>
+        /// Indexes one page of contacts. currentPage identifies the batch being processed.
+        /// </summary>
+        Task IndexResPartners(System.Guid applicationId, List<ResPartnerEntity> respartners, int currentPage);
+        Task IndexResPartners(System.Guid applicationId, IEnumerable<ResPartnerEntity> respartners);
+        Task DeleteIndexedResPartner(System.Guid applicationId, ResPartnerEntity resPartner);
+        /// <summary>
+        /// Removes several contacts from the index in one call.
+        /// </summary>
+        Task DeleteIndexedResPartner(System.Guid applicationId, IEnumerable<ResPartnerEntity> resPartner);
+    }
+}
