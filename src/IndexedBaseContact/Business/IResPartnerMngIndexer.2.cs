@@ -9,19 +9,11 @@ namespace GALREVAN.IndexedBaseContact.Business
     /// Indexing operations for contacts. Every call is scoped by an application id, so each
     /// application's contacts are indexed and removed separately.
     /// </summary>
-    public interface IResPartnerMngIndexer : ISearchIndexer
+    public partial interface IResPartnerMngIndexer : ISearchIndexer
     {
-        Task IndexResPartner(System.Guid applicationId, ResPartnerEntity resPartner);
-        Task IndexResPartners(System.Guid applicationId);
         /// <summary>
         /// Indexes one page of contacts. currentPage identifies the batch being processed.
         /// </summary>
         Task IndexResPartners(System.Guid applicationId, List<ResPartnerEntity> respartners, int currentPage);
-        Task IndexResPartners(System.Guid applicationId, IEnumerable<ResPartnerEntity> respartners);
-        Task DeleteIndexedResPartner(System.Guid applicationId, ResPartnerEntity resPartner);
-        /// <summary>
-        /// Removes several contacts from the index in one call.
-        /// </summary>
-        Task DeleteIndexedResPartner(System.Guid applicationId, IEnumerable<ResPartnerEntity> resPartner);
     }
 }

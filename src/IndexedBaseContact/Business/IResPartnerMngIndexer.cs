@@ -16,7 +16,7 @@ namespace GALREVAN.IndexedBaseContact.Business
     /// Methods here are invoked as Hangfire jobs, so their signatures and arguments must stay
     /// serializable for queued jobs to still resolve.
     /// </summary>
-    public interface IResPartnerMngIndexer
+    public partial interface IResPartnerMngIndexer
     {
         /// <summary>
         /// Marks these job methods with the filter from the Hangfire helpers; the implementing
@@ -25,10 +25,12 @@ namespace GALREVAN.IndexedBaseContact.Business
         [DisableMultipleQueuedItemsFilter]
         Task IndexResPartner(Guid applicationId, ResPartnerEntity resPartner);
         Task IndexResPartners(Guid applicationId);
-        Task IndexResPartners(Guid applicationId, List<ResPartnerEntity> respartners, int currentPage);
 
         [DisableMultipleQueuedItemsFilter]
         Task DeleteIndexedResPartner(Guid applicationId, ResPartnerEntity respartner);
+        /// <summary>
+        /// Removes several contacts from the index in one call.
+        /// </summary>
         [DisableMultipleQueuedItemsFilter]
         Task DeleteIndexedResPartner(Guid applicationId, IEnumerable<ResPartnerEntity> respartner);
         Task IndexResPartners (Guid applicationId, IEnumerable<ResPartnerEntity> respartners);

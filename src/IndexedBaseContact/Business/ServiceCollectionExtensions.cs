@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using GALREVAN.BaseContact.Business;
 using GALREVAN.BaseContact.Business.ResPartners;
 using GALREVAN.BaseService.Entities;
+using GALREVAN.IndexedBaseContact.Business.Converters;
 using GALREVAN.SearchService.Business;
 using GALREVAN.SearchService.Entities;
 
@@ -18,7 +19,7 @@ namespace GALREVAN.IndexedBaseContact.Business
             // All search parts are scoped, so each scope or background job gets its own instances.
             services.AddScoped<ISearchObjectGetterService<ResPartnerEntity>, DefaultSearchObjectGetterService<ResPartnerEntity>>();
             services.AddScoped<ISearchDocumentBuilder<ResPartnerEntity>, DefaultSearchDocumentBuilder<ResPartnerEntity>>();
-            services.AddScoped<ISearchDocumentConverter<ResPartnerEntity>, DefaultSearchDocumentConverter<ResPartnerEntity>>();
+            services.AddScoped<ISearchDocumentConverter<ResPartnerEntity>, ResPartnerSearchDocumentConverter>();
             services.AddScoped<ISearchObjectService<ResPartnerEntity>, DefaultSearchObjectService<ResPartnerEntity>>();
             services.AddScoped<IObjectIndexer<ResPartnerEntity>, DefaultObjectIndexer<ResPartnerEntity>>();
 

@@ -194,9 +194,7 @@ namespace GALREVAN.IndexedBaseContact.Business.Converters
             key = "CompanyName";
             TryAddProps(dict, key, entity.CompanyName);
             key = "MessageMainAttachmentId";
-            // The key name stays "MessageMainAttachmentId" while the value is the attachment path.
-            // Anything reading this key gets the path.
-            TryAddProps(dict, key, entity.MessageMainAttachmentPath);
+            TryAddProps(dict, key, entity.MessageMainAttachmentId);
 
             key = "MessageBounce";
             TryAddProps(dict, key, entity.MessageBounce);
@@ -291,10 +289,9 @@ namespace GALREVAN.IndexedBaseContact.Business.Converters
             key = "Description";
             TryAddProps(dict, key, entity.Description);
             key = "NameLowercase";
-            // Name must be non-null here, because ToLower on a null name throws and stops the
-            // whole document build. Lowercasing and trimming lets filters on this key ignore case
-            // and stray spaces, so "  Acme Ltd " is stored as "acme ltd".
-            TryAddProps(dict, key, entity.Name.ToLower().Trim());
+            // Lowercasing and trimming lets filters on this key ignore case and stray spaces, so
+            // "  Acme Ltd " is stored as "acme ltd". A partner without a name gets no entry.
+            TryAddProps(dict, key, entity.Name?.ToLower().Trim());
             key = "IsPublish";
             // Both visibility flags come from IsActive, so an inactive contact is stored as
             // neither published nor searchable. Deletion is tracked separately under "IsDeleted".

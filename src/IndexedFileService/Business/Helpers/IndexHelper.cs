@@ -15,7 +15,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
         public static string PrettifyJsonString(string json)
         {
             using var jd = JsonDocument.Parse(json);
-            return JsonSerializer.Serialize(jd, new JsonSerializerOptions {WriteIndented = false });
+            return JsonSerializer.Serialize(jd, new JsonSerializerOptions {WriteIndented = true });
         }
 
         public static List<ISort> BuildSimpleSort(string sort)
@@ -112,7 +112,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
             {
                 queryContainer &= new TermQuery()
                 {
-                    Field = Infer.Field<SearchDocument>(x => x.Id),
+                    Field = Infer.Field<SearchDocument>(x => x.Id.Suffix("keyword")),
                     Value = query.Id.Value.ToString(),
                 };
             }
@@ -199,7 +199,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
             {
                 queryContainer &= new TermQuery
                 {
-                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix(nameof(SearchDocument.ParentId))),
+                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix(nameof(SearchDocument.ParentId)).Suffix("keyword")),
                     Value = query.ParentId.Value.ToString()
                 };
             }
