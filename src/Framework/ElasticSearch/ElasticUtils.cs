@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.ElasticSearch.Configs;
@@ -9,9 +10,17 @@ namespace GALREVAN.Framework.ElasticSearch
 {
     public static class ElasticUtils
     {
+        private static readonly ConcurrentDictionary<(string Url, string IndexName), IElasticClient> Clients =
+            new ConcurrentDictionary<(string Url, string IndexName), IElasticClient>();
+
+        /// <summary>
+        /// One client for each engine and index, kept for the life of the process: a client holds its
+        /// connections and checks the engine once, on its first call.
+        /// </summary>
         public static IElasticClient BuildClient(ElasticSearchSettings settings)
         {
-            return new ElasticClient(new ConnectionSettings(new Uri(settings.Url)).DefaultIndex(BuildIndexName(settings)));
+            return Clients.GetOrAdd((settings.Url, BuildIndexName(settings)),
+                x => new ElasticClient(new ConnectionSettings(new Uri(x.Url)).DefaultIndex(x.IndexName)));
         }
 
         /// <summary>
