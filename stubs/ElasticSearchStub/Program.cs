@@ -184,6 +184,14 @@ double? Score(JsonNode query, JsonObject document)
 
             return best;
         }
+        case "wildcard":
+        {
+            var (field, value) = FieldAndValue(body!, "value");
+            var ignoreCase = body![field] is JsonObject options && (bool?)options["case_insensitive"] == true;
+            var pattern = new Regex("^" + Regex.Escape(Text(value)).Replace(@"\*", ".*").Replace(@"\?", ".") + "$",
+                RegexOptions.Singleline | (ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None));
+            return Values(document, field).SelectMany(v => v.Kind == Kind.Text ? Analyse(Text(v.Value)) : new List<string> { Text(v.Value) }).Any(pattern.IsMatch) ? 1 : null;
+        }
         case "range":
         {
             var (field, bounds) = body!.AsObject().First();

@@ -81,6 +81,7 @@ namespace GALREVAN.IndexedBaseContact.Tests
             Assert.Equal(new[] { "Nguyễn Văn An" }, await Names(new ResPartnerQueryModel { Id = partners[0].Id }));
             Assert.Equal(new[] { "Acme", "Nguyễn Văn An" }, await Sorted(new ResPartnerQueryModel { ListId = new List<Guid> { partners[0].Id, partners[2].Id, partners[3].Id } }));
             Assert.Equal(new[] { "Acme" }, await Names(new ResPartnerQueryModel { Name = "acme" }));
+            Assert.Equal(new[] { "Nguyễn Văn An" }, await Names(new ResPartnerQueryModel { Name = "Nguyễn Văn An" }));
             Assert.Equal(new[] { "Trần Thị Bình" }, await Names(new ResPartnerQueryModel { Type = "supplier" }));
             Assert.Equal(new[] { "Acme", "Nguyễn Văn An" }, await Sorted(new ResPartnerQueryModel { ParentId = parentId }));
             Assert.Equal(new[] { "Trần Thị Bình" }, await Names(new ResPartnerQueryModel { Vat = "020" }));

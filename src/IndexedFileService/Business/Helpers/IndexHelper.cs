@@ -178,7 +178,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
             if (!string.IsNullOrEmpty(query.Name))
             {
                 queryContainer &= new TermQuery
-                    {Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("NameLowercase")), Value = query.Name};
+                    {Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("NameLowercase").Suffix("keyword")), Value = query.Name.ToLower().Trim()};
             }
 
             if (!string.IsNullOrWhiteSpace(query.Type))
@@ -381,12 +381,12 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                         });
                         break;
                     case "INCLUDE":
-                        queryContainer.Add(new MatchQuery
+                        queryContainer.Add(new WildcardQuery
                         {
                             Field = Infer.Field<SearchDocument>(x =>
-                                x.Metadata.Suffix(metadataFilterObject.FieldName)),
-                            Query = "*" + combaringParam.FieldValues + "*",
-                            MinimumShouldMatch = queryMinimumShouldMatch
+                                x.Metadata.Suffix(metadataFilterObject.FieldName).Suffix("keyword")),
+                            Value = "*" + combaringParam.FieldValues + "*",
+                            CaseInsensitive = true
                         });
                         break;
                 }
