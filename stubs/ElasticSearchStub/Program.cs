@@ -165,7 +165,7 @@ double? Score(JsonNode query, JsonObject document)
         {
             var (field, value) = FieldAndValue(body!, "query");
             var words = Analyse(Text(value));
-            var tokens = Values(document, field).SelectMany(v => v.Kind == Kind.Text ? Analyse(Text(v.Value)) : new List<string> { Text(v.Value) }).ToHashSet();
+            var tokens = Terms(document, field).ToHashSet();
             var matched = words.Count(tokens.Contains);
             return matched > 0 && matched >= Required(body![field]!["minimum_should_match"], words.Count) ? matched : null;
         }
@@ -190,7 +190,7 @@ double? Score(JsonNode query, JsonObject document)
             var ignoreCase = body![field] is JsonObject options && (bool?)options["case_insensitive"] == true;
             var pattern = new Regex("^" + Regex.Escape(Text(value)).Replace(@"\*", ".*").Replace(@"\?", ".") + "$",
                 RegexOptions.Singleline | (ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None));
-            return Values(document, field).SelectMany(v => v.Kind == Kind.Text ? Analyse(Text(v.Value)) : new List<string> { Text(v.Value) }).Any(pattern.IsMatch) ? 1 : null;
+            return Terms(document, field).Any(pattern.IsMatch) ? 1 : null;
         }
         case "range":
         {
@@ -272,6 +272,10 @@ IEnumerable<(JsonNode Value, Kind Kind)> Values(JsonObject document, string fiel
         .Where(x => keyword ? x.Item2 == Kind.Text : x.Item2 != Kind.Object)
         .Select(x => (x.Item1, keyword ? Kind.Keyword : x.Item2));
 }
+
+// The terms a field holds: the words of analysed text, else the whole value.
+IEnumerable<string> Terms(JsonObject document, string field) =>
+    Values(document, field).SelectMany(v => v.Kind == Kind.Text ? Analyse(Text(v.Value)) : new List<string> { Text(v.Value) });
 
 Kind KindOf(JsonNode value) => value.GetValueKind() switch
 {
