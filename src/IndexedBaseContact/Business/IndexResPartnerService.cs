@@ -76,12 +76,11 @@ namespace GALREVAN.IndexedBaseContact.Business
             var res = await base.SaveAsync(applicationId, resPartners, actor);
 
             #region Index
-            var respartners = res;
             // The entities are serialized into the job arguments, so the job indexes the state
             // returned by the save, not a later reload.
-            BackgroundJob.Enqueue(() => _resPartnerMngIndexer.IndexResPartners(applicationId, respartners));
+            BackgroundJob.Enqueue(() => _resPartnerMngIndexer.IndexResPartners(applicationId, res));
             #endregion
-            return respartners;
+            return res;
         }
 
         public override async Task<ResPartnerEntity> PatchUpdateAsync(Guid applicationId, Guid respartnerId, ResPartnerPatchRequestModel model, RequestUser actor)
@@ -89,10 +88,9 @@ namespace GALREVAN.IndexedBaseContact.Business
             var res = await base.PatchUpdateAsync(applicationId, respartnerId, model, actor);
 
             #region Index
-            var respartners = res;
-            BackgroundJob.Enqueue(() => _resPartnerMngIndexer.IndexResPartner(applicationId, respartners));
+            BackgroundJob.Enqueue(() => _resPartnerMngIndexer.IndexResPartner(applicationId, res));
             #endregion
-            return respartners;
+            return res;
         }
 
         public override async Task<ResPartnerEntity> DeleteAsync(Guid applicationId, Guid id, RequestUser actor)
@@ -100,12 +98,11 @@ namespace GALREVAN.IndexedBaseContact.Business
             var res = await base.DeleteAsync(applicationId, id, actor);
 
             #region Index
-            var respartners = res;
             // Enqueued only after the delete has returned, so the index entry is removed from the
             // entity that was returned.
-            BackgroundJob.Enqueue(() => _resPartnerMngIndexer.DeleteIndexedResPartner(applicationId, respartners));
+            BackgroundJob.Enqueue(() => _resPartnerMngIndexer.DeleteIndexedResPartner(applicationId, res));
             #endregion
-            return respartners;
+            return res;
         }
 
         public override async Task<IEnumerable<ResPartnerEntity>> DeleteAsync(Guid applicationId, Guid[] deleteIds, RequestUser actor)
@@ -113,10 +110,9 @@ namespace GALREVAN.IndexedBaseContact.Business
             var res = await base.DeleteAsync(applicationId, deleteIds, actor);
 
             #region Index
-            var respartners = res;
-            BackgroundJob.Enqueue(() => _resPartnerMngIndexer.DeleteIndexedResPartner(applicationId, respartners));
+            BackgroundJob.Enqueue(() => _resPartnerMngIndexer.DeleteIndexedResPartner(applicationId, res));
             #endregion
-            return respartners;
+            return res;
         }
 
         private async Task<Pagination<SearchDocument>> GetAllSearchDocumentAsync(Guid applicationId, ResPartnerQueryModel query, ElasticSearchSettings settings)

@@ -175,7 +175,7 @@ namespace GALREVAN.IndexedBaseContact.Business
         public async Task IndexResPartners(Guid applicationId, IEnumerable<ResPartnerEntity> respartners)
         {
             try{
-                var respartnersRes = await _searchService.IndexAsync(applicationId, respartners);
+                await _searchService.IndexAsync(applicationId, respartners);
             }
             catch (Exception ex)
             {

@@ -106,7 +106,6 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                 Field = Infer.Field<SearchDocument>(x => x.ApplicationId.Suffix("keyword")),
                 Value = applicationId.ToString()
             };
-            var minShouldMatch = MinimumShouldMatch.Percentage(100);
 
             if (query.Id != null)
             {
@@ -209,7 +208,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                 queryContainer &=
                     new MultiMatchQuery()
                     {
-                        Fields = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix(@"Vat")),
+                        Fields = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("Vat")),
                         Type = TextQueryType.BoolPrefix,
                         Query = query.Vat,
                         MinimumShouldMatch = MinimumShouldMatch.Percentage(query.MinimumShouldMatch)
@@ -224,7 +223,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                 {
                     Field = Infer.Field<SearchDocument>(x =>
                         x.AdditionProperties.Suffix(nameof(SearchDocument.LastModifiedOnDate))),
-                    GreaterThanOrEqualTo = (DateMath) query.FromLastModifiedOnDate.Value
+                    GreaterThanOrEqualTo = query.FromLastModifiedOnDate.Value
                 };
             }
 
@@ -234,7 +233,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                 {
                     Field = Infer.Field<SearchDocument>(x =>
                         x.AdditionProperties.Suffix(nameof(SearchDocument.LastModifiedOnDate))),
-                    LessThanOrEqualTo = (DateMath) query.ToLastModifiedOnDate.Value
+                    LessThanOrEqualTo = query.ToLastModifiedOnDate.Value
                 };
             }
 
