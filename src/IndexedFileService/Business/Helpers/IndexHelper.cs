@@ -118,10 +118,10 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
 
             if (query.ListId != null && query.ListId.Any())
             {
-                var quiries = new List<QueryContainer>();
+                var queries = new List<QueryContainer>();
                 foreach (var id in query.ListId)
                 {
-                    quiries.Add(new TermQuery()
+                    queries.Add(new TermQuery()
                     {
                         Field = Infer.Field<SearchDocument>(x => x.Id.Suffix("keyword")),
                         Value = id,
@@ -130,7 +130,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
 
                 queryContainer &= new BoolQuery
                 {
-                    Should = quiries
+                    Should = queries
                 };
             }
 
@@ -255,8 +255,8 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
         public static QueryContainer BuildMetadataFilterExpression(this List<MetadataFilterQuery> queryMetaDataQueries,
             double queryMinimumShouldMatch)
         {
-            var middleModel = queryMetaDataQueries[0];
-            var result = middleModel.BuildMetadataFilterQueryExpression(queryMinimumShouldMatch);
+            var leftModel = queryMetaDataQueries[0];
+            var result = leftModel.BuildMetadataFilterQueryExpression(queryMinimumShouldMatch);
 
             if (queryMetaDataQueries.Count >= 2)
                 for (int i = 1; i < queryMetaDataQueries.Count; i++)
@@ -269,15 +269,15 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                         result,
                         rightExpression
                     };
-                    if (middleModel.CombineOperators == "AND")
+                    if (leftModel.CombineOperators == "AND")
                     {
                         result = new BoolQuery() {Must = queryContainer};
-                        middleModel = rightModel;
+                        leftModel = rightModel;
                     }
                     else
                     {
                         result = new BoolQuery() {Should = queryContainer};
-                        middleModel = rightModel;
+                        leftModel = rightModel;
                     }
                 }
 
@@ -315,10 +315,10 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                 return null;
             
             var queryContainer = new List<QueryContainer>();
-            foreach (var combaringParam in metadataFilterObject.Compare)
+            foreach (var comparingParam in metadataFilterObject.Compare)
             {
 
-                if (combaringParam.FieldValues == "null")
+                if (comparingParam.FieldValues == "null")
                 {
                     queryContainer.Add(new BoolQuery
                     {
@@ -337,46 +337,46 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                 var field = Infer.Field<SearchDocument>(x =>
                     x.Metadata.Suffix(metadataFilterObject.FieldName));
 
-                if (combaringParam.DataType == "TEXT")
+                if (comparingParam.DataType == "TEXT")
                 {
                     field =Infer.Field<SearchDocument>(x =>
                         x.Metadata.Suffix(metadataFilterObject.FieldName).Suffix("keyword"));
                 }
-                switch (combaringParam.FieldOperator)
+                switch (comparingParam.FieldOperator)
                 {
                     case "EQ":
                         queryContainer.Add(new TermQuery
                         {
                             Field = field,
-                            Value = combaringParam.FieldValues
+                            Value = comparingParam.FieldValues
                         });
                         break;
                     case "LT":
                         queryContainer.Add(new TermRangeQuery
                         {
                             Field = field,
-                            LessThan = combaringParam.FieldValues
+                            LessThan = comparingParam.FieldValues
                         });
                         break;
                     case "LE":
                         queryContainer.Add(new TermRangeQuery
                         {
                             Field = field,
-                            LessThanOrEqualTo = combaringParam.FieldValues
+                            LessThanOrEqualTo = comparingParam.FieldValues
                         });
                         break;
                     case "GT":
                         queryContainer.Add(new TermRangeQuery
                         {
                             Field = field,
-                            GreaterThan = combaringParam.FieldValues
+                            GreaterThan = comparingParam.FieldValues
                         });
                         break;
                     case "GE":
                         queryContainer.Add(new TermRangeQuery
                         {
                             Field = field,
-                            GreaterThanOrEqualTo = combaringParam.FieldValues
+                            GreaterThanOrEqualTo = comparingParam.FieldValues
                         });
                         break;
                     case "INCLUDE":
@@ -384,7 +384,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                         {
                             Field = Infer.Field<SearchDocument>(x =>
                                 x.Metadata.Suffix(metadataFilterObject.FieldName).Suffix("keyword")),
-                            Value = "*" + combaringParam.FieldValues + "*",
+                            Value = "*" + comparingParam.FieldValues + "*",
                             CaseInsensitive = true
                         });
                         break;
